@@ -1,4 +1,3 @@
-
 namespace UtilityBelt;
 
 // In the order a belt is upgraded with them, as the game's progression has them.
