@@ -63,7 +63,7 @@ namespace UnityEngine
         public Color color;
         public Material() {}
         public Material(Material source) => color = source.color;
-        public bool HasProperty(string name) => name == "_Color";
+        public bool HasProperty(string propertyName) => propertyName == "_Color";
     }
 
     public record struct Color(float r, float g, float b, float a = 1f)
