@@ -72,7 +72,7 @@ internal static class Belt
             if (SystemInfo.graphicsDeviceType != GraphicsDeviceType.Null)
                 Tint(item.ItemPrefab, shared);
 
-            s_baseEffect = CarryEffect(shared.m_equipStatusEffect, "SE_UtilityBelt", Enumerable.FirstOrDefault(shared.m_icons));
+            s_baseEffect = CarryEffect(shared.m_equipStatusEffect, "SE_UtilityBelt", shared.m_icons.FirstOrDefault());
             s_extraCarryEffect = CarryEffect(shared.m_equipStatusEffect, "SE_UtilityBeltReinforced", null);
 
             shared.m_equipStatusEffect = s_baseEffect;
