@@ -6,6 +6,7 @@ using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.Rendering;
+using ValheimMods.Shared;
 
 namespace UtilityBelt;
 
@@ -82,9 +83,9 @@ internal static class Belt
         }
         catch (Exception e)
         {
-            ValheimMods.Shared.ModInfo.Log.LogError($"Couldn't create the utility belt: {e}");
-            ValheimMods.Shared.PlayerNotice.Show(ValheimMods.Shared.ModInfo.Name + ": couldn't create the " +
-                                                "belt item. Details are in BepInEx/LogOutput.log.");
+            ModInfo.Log.LogError($"Couldn't create the utility belt: {e}");
+            PlayerNotice.Show(ModInfo.Name + ": couldn't create the " +
+                              "belt item. Details are in BepInEx/LogOutput.log.");
         }
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
+using ValheimMods.Shared;
 
 namespace UtilityBelt;
 
@@ -77,7 +78,7 @@ internal static class UpgradeList
     }
 
     private static Exception Finalizer(Exception __exception) =>
-        ValheimMods.Shared.PatchGuard.Contain(__exception, "the belt's upgrade list");
+        PatchGuard.Contain(__exception, "the belt's upgrade list");
 }
 
 // The selected item is made the upgrade context while the recipe panel is updated.
@@ -92,7 +93,7 @@ internal static class UpgradePanel
     private static Exception Finalizer(Exception __exception)
     {
         UpgradeContext.Item = null;
-        return ValheimMods.Shared.PatchGuard.Contain(__exception, "the belt's upgrade panel");
+        return PatchGuard.Contain(__exception, "the belt's upgrade panel");
     }
 }
 
