@@ -193,7 +193,7 @@ internal static class Belt
 
     public static HashSet<Tier> Owned(ItemDrop.ItemData item)
     {
-        item.m_customData.TryGetValue("ralletro.UtilityBelt.upgrades", out var text);
+        item.m_customData.TryGetValue(Tiers.UpgradesKey, out var text);
 
         if (s_owned == null || text != s_ownedText || item.m_quality != s_ownedQuality)
         {

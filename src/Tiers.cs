@@ -5,7 +5,7 @@ internal enum Tier { SwampKey, Wishbone, FrostResist, ExtraCarry, Wisplight, Fea
 
 internal static class Tiers
 {
-    private const string UpgradesKey = "ralletro.UtilityBelt.upgrades";
+    public const string UpgradesKey = "ralletro.UtilityBelt.upgrades";
 
     public static readonly Tier[] All = Enum.GetValues<Tier>();
 

@@ -112,8 +112,8 @@ internal static class Upgrade
             Belt.IsBelt(item) && item.m_quality == Quality && item != Old;
 
         public bool HasOtherRecord(ItemDrop.ItemData item) =>
-            item.m_customData.TryGetValue("ralletro.UtilityBelt.upgrades", out var mine)
-            && (!Old.m_customData.TryGetValue("ralletro.UtilityBelt.upgrades", out var theirs) || mine != theirs);
+            item.m_customData.TryGetValue(Tiers.UpgradesKey, out var mine)
+            && (!Old.m_customData.TryGetValue(Tiers.UpgradesKey, out var theirs) || mine != theirs);
     }
 
     private static bool Prefix(InventoryGui __instance, out Pending __state)
@@ -138,7 +138,7 @@ internal static class Upgrade
             Quality = item.m_quality + 1,
             Data = new Dictionary<string, string>(item.m_customData)
             {
-                ["ralletro.UtilityBelt.upgrades"] = Tiers.Format(owned)
+                [Tiers.UpgradesKey] = Tiers.Format(owned)
             }
         };
 
